@@ -285,7 +285,7 @@ namespace PELDERIX.ServerConnection
         private static void OnStatusChanging(ConnectionState oldState, ConnectionState newState)
         {
             if (StatusChanging != null)
-                StatusChanging(oldState, newState);
+                StatusChanging((ConnectionStateEnum)oldState, (ConnectionStateEnum)newState);
         }
 
         #endregion

@@ -1,0 +1,50 @@
+using PELDERIX.PrintAgent3.Common;
+using System;
+using System.Net;
+using Xunit;
+
+namespace PELDERIX.ServerConnection.Tests
+{
+    public class SettingsTests
+    {
+        public SettingsTests()
+        {
+            TestEnvironment.Init();
+            Settings.CreateAndInitConfig();
+        }
+
+        [Fact]
+        public void SavedProxyIsReadBackByAFreshStart()
+        {
+            Assert.StartsWith(TestEnvironment.DataHome, FileHelper.DataFolder);
+            Settings.SaveProxy(true, "proxy.local", "3128", true, "agent", "secret", "office");
+
+            ConfigFileHelper.LocalSetting = null;
+            Settings.CreateAndInitConfig();
+
+            var settings = Settings.LocalSetting;
+            Assert.True(settings.HasProxy);
+            Assert.Equal(new[] { "proxy.local", "3128", "agent", "secret", "office" },
+                new[] { settings.ProxyServer, settings.ProxyPort, settings.ProxyUsername, settings.ProxyPassword, settings.ProxyDomain });
+            Assert.Equal(Environment.MachineName, settings.AgentName);
+        }
+
+        [Fact]
+        public void ProxyFollowsTheSavedSettings()
+        {
+            Settings.SaveProxy(false, "", "", false, "", "", "");
+            Assert.Null(NetworkHelper.Proxy);
+
+            Settings.SaveProxy(true, "proxy.local", "", true, "agent", "secret", "office");
+            var proxy = (WebProxy)NetworkHelper.Proxy;
+            Assert.Equal(new Uri("http://proxy.local:80"), proxy.Address);
+            var credential = (NetworkCredential)proxy.Credentials;
+            Assert.Equal("office\\agent", credential.Domain + "\\" + credential.UserName);
+
+            Settings.SaveProxy(true, "http://127.0.0.1", "8080", false, "", "", "");
+            proxy = (WebProxy)NetworkHelper.Proxy;
+            Assert.Equal(new Uri("http://127.0.0.1:8080"), proxy.Address);
+            Assert.Same(CredentialCache.DefaultNetworkCredentials, proxy.Credentials);
+        }
+    }
+}

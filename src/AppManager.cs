@@ -39,8 +39,8 @@ namespace PELDERIX.ServerConnection
             FileHelper.PurgeOldFiles();
             FileHelper.MoveConfigToNewLocation();
 
-            // StartAsync has no await, so it runs synchronously and .Result returns at once. It
-            // always yields true, even when the pipes or the hub fail.
+            // Blocks until the config is downloaded and the hub connection is tried. It always
+            // yields true, even when the pipes or the hub fail.
             return StartAsync().Result;
         }
 
@@ -57,10 +57,9 @@ namespace PELDERIX.ServerConnection
             Settings.CreateAndInitConfig();
             Logger.AgentUId = Settings.LocalSetting.UId.ToString();
 
-            // The config is only requested, not awaited. Init_SignalR_Connection may therefore see
-            // Settings.PrintAgent still unset or stale, which changes the "Ready" check and the
-            // activate3 call.
-            ReInitConfig();
+            // The config is awaited, so Init_SignalR_Connection sees Settings.PrintAgent for the
+            // "Ready" check and the activate3 call.
+            await ReInitConfig();
             Init_SignalR_Connection();
 
             return true;
@@ -185,9 +184,8 @@ namespace PELDERIX.ServerConnection
                 checkConnection.DoWork += new DoWorkEventHandler(checkConnection_DoWork);
                 checkConnection.RunWorkerAsync();
 
-                // The fallback print timer starts only if the config already says "Ready" at this
-                // point. If the config arrives later, no fallback loop is started until the next
-                // start.
+                // The fallback print timer starts only if the config downloaded at start says
+                // "Ready". A later config change starts no fallback loop until the next start.
                 if (Settings.PrintAgent.State == "Ready")
                 {
                     //start background worker to monitor print jobs.

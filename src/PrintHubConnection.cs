@@ -54,8 +54,7 @@ namespace PELDERIX.ServerConnection
                     try
                     {
                         // On each drop from Connected, that session's seconds are added to
-                        // connectedSecs. lastConnected is not cleared, so later state changes add
-                        // the same span again.
+                        // connectedSecs and lastConnected is cleared, so each span counts once.
                         if (change.NewState == ConnectionState.Connected)
                         {
                             lastConnected = DateTime.Now;
@@ -63,6 +62,7 @@ namespace PELDERIX.ServerConnection
                         else if (lastConnected != null)
                         {
                             connectedSecs += (long)DateTime.Now.Subtract(lastConnected.Value).TotalSeconds;
+                            lastConnected = null;
                         }
 
                         EventLogging.Write(change.OldState + " => " + change.NewState);
@@ -364,8 +364,7 @@ namespace PELDERIX.ServerConnection
         {
             get
             {
-                // This adds closed sessions to the current one. With lastConnected kept after a
-                // drop, the time since the last connect is counted again.
+                // This adds closed sessions to the current one, if connected.
                 return connectedSecs + (lastConnected != null ? (long)(DateTime.Now.Subtract(lastConnected.Value).TotalSeconds) : 0);
             }
         }
@@ -377,8 +376,7 @@ namespace PELDERIX.ServerConnection
         {
             get
             {
-                // Measured from the last time the state became Connected. It keeps growing after a
-                // drop, because lastConnected is never reset.
+                // Measured from the last time the state became Connected; 0 while not connected.
                 return lastConnected == null ? 0 : (long)(DateTime.Now.Subtract(lastConnected.Value).TotalSeconds);
             }
         }

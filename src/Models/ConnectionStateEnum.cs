@@ -8,6 +8,6 @@ namespace PELDERIX.PrintAgent3.Models
         Connecting = 0,
         Connected = 1,
         Reconnecting = 2,
-        Disconnected = 4
+        Disconnected = 3
     }
 }

@@ -120,9 +120,9 @@ namespace PELDERIX.ServerConnection.Tests
         }
 
         [Fact]
-        public void LocalPrintersListTheQueues()
+        public async System.Threading.Tasks.Task LocalPrintersListTheQueues()
         {
-            var printers = new PrintManager().GetLocalPrinters().Result;
+            var printers = await new PrintManager().GetLocalPrinters();
 
             Assert.Contains(LabelPrinter, printers);
             Assert.Contains(PdfPrinter, printers);

@@ -1,15 +1,28 @@
 using PELDERIX.PrintAgent3.Common;
 using System;
+using System.IO;
 using System.Net;
 using Xunit;
 
 namespace PELDERIX.ServerConnection.Tests
 {
-    public class SettingsTests
+    /// <summary>
+    /// Puts the settings back afterwards: the agent that AgentTests starts uses them.
+    /// </summary>
+    public class SettingsTests : IDisposable
     {
+        private readonly string saved;
+
         public SettingsTests()
         {
             TestEnvironment.Init();
+            Settings.CreateAndInitConfig();
+            saved = File.ReadAllText(FileHelper.ConfigFile);
+        }
+
+        public void Dispose()
+        {
+            File.WriteAllText(FileHelper.ConfigFile, saved);
             Settings.CreateAndInitConfig();
         }
 

@@ -45,8 +45,8 @@ namespace PELDERIX.ServerConnection
 
         public void RegisterForStatusChanged()
         {
-            // Sends a fixed placeholder status, not the real state.
-            Callback.StatusChanged("newstatus");
+            // Sends the current connection state.
+            Callback.StatusChanged(PrintHubConnection.CurrentConnectionState);
         }
     }
 }

@@ -284,7 +284,9 @@ namespace PELDERIX.ServerConnection
                 return defaultConnectionResult;
             }
 
-            ConnectionTest customCrednetialResult = CheckConnectionWithDefaultProxy().Result;
+            //Check the saved proxy settings
+            var settings = Settings.LocalSetting;
+            ConnectionTest customCrednetialResult = CheckConnectionWithSpecifiedProxyCredentials(settings.ProxyServer, settings.ProxyPort, settings.ProxyUsername, settings.ProxyPassword, settings.ProxyDomain).Result;
             if (customCrednetialResult.IsSuccess)
             {
                 return customCrednetialResult;

@@ -3,7 +3,7 @@ using Microsoft.AspNet.SignalR.Hubs;
 using PrintServerSharedModels;
 using System;
 using System.Collections.Generic;
-using System.Threading;
+using System.Threading.Tasks;
 
 namespace PrintServerStandIn
 {
@@ -57,8 +57,9 @@ namespace PrintServerStandIn
 
         /// <summary>
         /// Answers with the time the agent sent, after CheckInDelayMs: the agent reads its lag from it.
+        /// The answer is out before the call returns, as the agent expects.
         /// </summary>
-        public void checkin3(Guid uid, DateTime time)
+        public async Task checkin3(Guid uid, DateTime time)
         {
             int delay;
             lock (Server.Sync)
@@ -66,8 +67,8 @@ namespace PrintServerStandIn
                 Server.CheckIns.Add(new { UId = uid, Time = time });
                 delay = Server.CheckInDelayMs;
             }
-            Thread.Sleep(delay);
-            Clients.Caller.ReverseCheckIn(time);
+            await Task.Delay(delay);
+            await Clients.Caller.ReverseCheckIn(time);
         }
     }
 }

@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Collections.Generic;
+using PELDERIX.PrintAgent3.Models.Interfaces;
 using System.Text;
 using Xunit;
 
@@ -56,9 +58,14 @@ namespace PELDERIX.ServerConnection.Tests
 
         public void Dispose()
         {
+            // Stopped as a user stops it, so that its ports are free for the next start.
             if (!Process.HasExited)
             {
-                Process.Kill();
+                CtrlC();
+                if (!Process.WaitForExit(15000))
+                {
+                    Process.Kill();
+                }
             }
         }
 
@@ -107,6 +114,25 @@ namespace PELDERIX.ServerConnection.Tests
             using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 Assert.Contains("Downloading config", reader.ReadToEnd());
+            }
+        }
+
+        [Fact]
+        public void PipeRestartExitsWithOneAndShutdownWithZero()
+        {
+            string dataHome = ServiceProcess.DataHome(server);
+            var calls = new Dictionary<Action<INamedPipeServiceInbound>, int>() { { pipe => pipe.Restart(), 1 }, { pipe => pipe.Shutdown(), 0 } };
+            foreach (var call in calls)
+            {
+                using (var service = new ServiceProcess(dataHome))
+                {
+                    service.WaitForOutput("press Control+C to exit.");
+                    using (var client = new PipeClient<INamedPipeServiceInbound>(PipeClient<INamedPipeServiceInbound>.Inbound, 5))
+                    {
+                        Assert.ThrowsAny<Exception>(() => call.Key(client.Channel));
+                    }
+                    Assert.Equal(call.Value, service.WaitForExit());
+                }
             }
         }
 

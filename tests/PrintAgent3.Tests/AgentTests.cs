@@ -57,7 +57,7 @@ namespace PELDERIX.ServerConnection.Tests
             server = fixture.Server;
         }
 
-        public static void WaitForEvent(string text, DateTime since, int seconds = 20)
+        private static void WaitForEvent(string text, DateTime since, int seconds = 20)
         {
             PrintServerStandIn.Until(() => EventLogging.Events.Any(e => e.EventDT >= since && e.Message.Contains(text)), seconds, "the log holds \"" + text + "\"");
         }

@@ -59,5 +59,30 @@ namespace PELDERIX.ServerConnection.Tests
             Assert.Equal(new Uri("http://127.0.0.1:8080"), proxy.Address);
             Assert.Same(CredentialCache.DefaultNetworkCredentials, proxy.Credentials);
         }
+
+        [Fact]
+        public void StartPurgesOldLogsAndMovesAConfigFromBesideTheExe()
+        {
+            string logs = Path.Combine(FileHelper.DataFolder, "logs");
+            Directory.CreateDirectory(logs);
+            string oldLog = Path.Combine(logs, "old.log"), newLog = Path.Combine(logs, "new.log");
+            File.WriteAllText(oldLog, "");
+            File.SetLastWriteTimeUtc(oldLog, DateTime.UtcNow.AddDays(-31));
+            File.WriteAllText(newLog, "");
+            FileHelper.PurgeOldFiles();
+            Assert.False(File.Exists(oldLog));
+            Assert.True(File.Exists(newLog));
+
+            string besideExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, FileHelper.ConfigFileName);
+            File.WriteAllText(besideExe, "{ \"AgentName\": \"moved\" }");
+            FileHelper.MoveConfigToNewLocation();
+            Assert.True(File.Exists(besideExe));
+
+            File.Delete(FileHelper.ConfigFile);
+            FileHelper.MoveConfigToNewLocation();
+            Assert.False(File.Exists(besideExe));
+            Settings.CreateAndInitConfig();
+            Assert.Equal("moved", Settings.LocalSetting.AgentName);
+        }
     }
 }

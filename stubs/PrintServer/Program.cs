@@ -80,6 +80,19 @@ namespace PrintServerStandIn
             return context.Response.WriteAsync("Not found");
         }
 
+        /// <summary>
+        /// The job with that id, or null. Callers hold the lock on Server.Sync.
+        /// </summary>
+        static Job FindJob(string id)
+        {
+            return Server.Jobs.FirstOrDefault(j => j.Id.ToString() == id);
+        }
+
+        static object JobSummaries(bool printed)
+        {
+            return Server.Jobs.Where(j => (j.Printed != null) == printed).Select(j => new { j.Id, j.ConsignmentNo, Parts = j.Items.Count }).ToList();
+        }
+
         static Task Api(IOwinContext context)
         {
             var query = context.Request.Query;
@@ -113,7 +126,7 @@ namespace PrintServerStandIn
                         {
                             return Json(context, Server.Jobs.Where(j => j.Printed == null).Select(j => new PrintJob() { Id = j.Id, ConsignmentNo = j.ConsignmentNo }));
                         }
-                        var job = Server.Jobs.FirstOrDefault(j => j.Id.ToString() == query["id"]);
+                        var job = FindJob(query["id"]);
                         if (job == null)
                         {
                             return NotFound(context);
@@ -121,7 +134,7 @@ namespace PrintServerStandIn
                         return Json(context, job.Items.Where(i => i.IsRawDocument || ((int)i.LabelType).ToString() == query["labelTypeId"]));
 
                     case "POST printjobs":
-                        job = Server.Jobs.FirstOrDefault(j => j.Id.ToString() == query["id"]);
+                        job = FindJob(query["id"]);
                         if (job == null)
                         {
                             return NotFound(context);
@@ -155,7 +168,7 @@ namespace PrintServerStandIn
                     }
                     lock (Server.Sync)
                     {
-                        var job = Server.Jobs.FirstOrDefault(j => j.Id.ToString() == query["job"]);
+                        var job = FindJob(query["job"]);
                         if (job == null)
                         {
                             job = new Job() { Id = Server.Jobs.Count + 1, ConsignmentNo = query["consignment"] };
@@ -200,8 +213,8 @@ namespace PrintServerStandIn
                             Server.PrinterLists,
                             Server.Activations,
                             Server.CheckIns,
-                            Printed = Server.Jobs.Where(j => j.Printed != null).Select(j => new { j.Id, j.ConsignmentNo, Parts = j.Items.Count }),
-                            Pending = Server.Jobs.Where(j => j.Printed == null).Select(j => new { j.Id, j.ConsignmentNo, Parts = j.Items.Count }),
+                            Printed = JobSummaries(printed: true),
+                            Pending = JobSummaries(printed: false),
                         });
                     }
             }

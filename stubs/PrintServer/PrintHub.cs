@@ -57,7 +57,9 @@ namespace PrintServerStandIn
 
         /// <summary>
         /// Answers with the time the agent sent, after CheckInDelayMs: the agent reads its lag from it.
-        /// The answer is out before the call returns, as the agent expects.
+        /// The answer is out before the call returns, as the agent expects: over serverSentEvents the
+        /// call's result is written straight to the agent while the answer goes through the message bus,
+        /// so the call waits a little longer for the answer to be delivered first.
         /// </summary>
         public async Task checkin3(Guid uid, DateTime time)
         {
@@ -69,6 +71,7 @@ namespace PrintServerStandIn
             }
             await Task.Delay(delay);
             await Clients.Caller.ReverseCheckIn(time);
+            await Task.Delay(250);
         }
     }
 }

@@ -165,6 +165,7 @@ namespace PELDERIX.ServerConnection.Tests
             server.Post("control/agent?checkinDelayMs=5500");
             try
             {
+                since = DateTime.Now;
                 PrintHubConnection.Reconnect();
                 WaitForEvent("connection lag too high", since);
             }

@@ -15,7 +15,7 @@ namespace PELDERIX.ServerConnection.Tests
     /// </summary>
     public class PrintServerStandIn : IDisposable
     {
-        private static readonly DirectoryInfo BinFolder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\'));
+        private static readonly DirectoryInfo BinFolder = new FileInfo(typeof(PrintServerStandIn).Assembly.Location).Directory;
         public static readonly string Configuration = BinFolder.Parent.Name;
         public static readonly string RepoRoot = BinFolder.Parent.Parent.Parent.Parent.Parent.FullName;
 

@@ -29,6 +29,8 @@ namespace PELDERIX.ServerConnection.Tests
                 RedirectStandardOutput = true,
             };
             info.EnvironmentVariables["XDG_DATA_HOME"] = dataHome;
+            // Mono catches Ctrl+C only on a terminal type it can drive (not CI's TERM=dumb).
+            info.EnvironmentVariables["TERM"] = "xterm";
             Process = Process.Start(info);
             Process.OutputDataReceived += (sender, e) => { lock (output) { output.AppendLine(e.Data); } };
             Process.BeginOutputReadLine();

@@ -11,7 +11,7 @@ namespace PELDERIX.ServerConnection.Tests
 {
     /// <summary>
     /// Runs the service as its users do, `mono PrintAgent3.exe` in a terminal (a pty from `script`,
-    /// so that Ctrl+C reaches it), with its own data folder and the stand-in as its print server.
+    /// so that Ctrl+C reaches it; exec, so that no shell between them dies of the Ctrl+C), with its own data folder and the stand-in as its print server.
     /// </summary>
     public class ServiceProcess : IDisposable
     {
@@ -22,7 +22,7 @@ namespace PELDERIX.ServerConnection.Tests
 
         public ServiceProcess(string dataHome)
         {
-            var info = new ProcessStartInfo("script", $"-qfec \"mono '{Exe}'\" /dev/null")
+            var info = new ProcessStartInfo("script", $"-qfec \"exec mono '{Exe}'\" /dev/null")
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,

@@ -11,7 +11,8 @@ namespace PELDERIX.ServerConnection.Tests
 {
     /// <summary>
     /// Runs the service as its users do, `mono PrintAgent3.exe` in a terminal (a pty from `script`,
-    /// so that Ctrl+C reaches it; exec, so that no shell between them dies of the Ctrl+C), with its own data folder and the stand-in as its print server.
+    /// so that Ctrl+C reaches it; exec, so that no shell between them dies of the Ctrl+C), with its
+    /// own data folder and the stand-in as its print server.
     /// </summary>
     public class ServiceProcess : IDisposable
     {
@@ -29,7 +30,7 @@ namespace PELDERIX.ServerConnection.Tests
                 RedirectStandardOutput = true,
             };
             info.EnvironmentVariables["XDG_DATA_HOME"] = dataHome;
-            // Mono catches Ctrl+C only on a terminal type it can drive (not CI's TERM=dumb).
+            // Mono catches Ctrl+C only on a terminal type it can drive (not TERM=dumb).
             info.EnvironmentVariables["TERM"] = "xterm";
             Process = Process.Start(info);
             Process.OutputDataReceived += (sender, e) => { lock (output) { output.AppendLine(e.Data); } };

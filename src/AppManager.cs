@@ -244,6 +244,7 @@ namespace PELDERIX.ServerConnection
                         Settings.LocalSetting.UId = config.UId;
                         Settings.LocalSetting.AgentName = config.AgentName;
                         Settings.SaveConfig();
+                        Logger.AgentUId = config.UId.ToString();
                     }
 
                     Settings.PrintAgent = config;
@@ -351,7 +352,7 @@ namespace PELDERIX.ServerConnection
                 checkConnectionTimer.Interval = 60000;
                 EventLogging.Write("CheckIn loop changed to 60s.");
             }
-            else if (PrintHubConnection.CurrentConnectedSeconds < 120 && checkConnectionTimer.Interval != 120000)
+            else if (PrintHubConnection.CurrentConnectedSeconds >= 80 && PrintHubConnection.CurrentConnectedSeconds < 120 && checkConnectionTimer.Interval != 120000)
             {
                 checkConnectionTimer.Interval = 120000;
                 EventLogging.Write("CheckIn loop changed to 120s.");

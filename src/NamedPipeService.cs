@@ -38,15 +38,17 @@ namespace PELDERIX.ServerConnection
         }
         public void MessageReceived()
         {
-            // Throws if no client has registered, because Callback is null until
+            // Sends nothing if no client has registered: Callback is null until
             // RegisterForMessageEvents succeeds.
-            Callback.LogMessageReceived(EventLog());
+            if (Callback != null)
+                Callback.LogMessageReceived(EventLog());
         }
 
         public void RegisterForStatusChanged()
         {
-            // Sends the current connection state.
-            Callback.StatusChanged(PrintHubConnection.CurrentConnectionState);
+            // Sends the current connection state to the registered client, if any.
+            if (Callback != null)
+                Callback.StatusChanged(PrintHubConnection.CurrentConnectionState);
         }
     }
 }

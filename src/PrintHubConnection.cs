@@ -114,9 +114,13 @@ namespace PELDERIX.ServerConnection
                 //'activate' needs to be called 
                 printHubProxy.Invoke("activate3", Settings.LocalSetting.UId, Settings.PrintAgent.AgentName, Settings.PrintAgent.SiteName).ContinueWith(task =>
                 {
-                    if (task.IsCompleted)
+                    if (task.Status == TaskStatus.RanToCompletion)
                     {
                         EventLogging.Write("Activation completed");
+                    }
+                    else
+                    {
+                        EventLogging.Write("Activation failed. " + task.Status.ToString());
                     }
                 }, System.Threading.CancellationToken.None);
 
@@ -206,9 +210,11 @@ namespace PELDERIX.ServerConnection
             }
 
             // A fresh connection and proxy replace any that are not fully connected, including one
-            // that is still Connecting.
+            // that is still Connecting; that one is stopped first, so it can't come back as well.
             if (hubConnection == null || hubConnection.State != ConnectionState.Connected)
             {
+                if (hubConnection != null)
+                    hubConnection.Stop();
                 hubConnection = null;
                 printHubProxy = null;
                 Connect();
@@ -224,7 +230,7 @@ namespace PELDERIX.ServerConnection
                 CheckIn();
             }
 
-            return (ConnectionState.Connected != hubConnection.State);
+            return (ConnectionState.Connected == hubConnection.State);
         }
 
         /// <summary>

@@ -27,6 +27,7 @@ namespace PELDERIX.ServerConnection
                         }
                         PngPrinterHelper pngPrinter = null;
                         int totalLabelsPrinted = 0;
+                        int jobsCompleted = 0;
                         foreach (PrintJob job in queued)
                         {
                             if (totalLabelsPrinted > (queued.Count + 1))
@@ -42,11 +43,12 @@ namespace PELDERIX.ServerConnection
                                     {
                                         if (item.IsRawDocument)
                                         {
-                                            RawPrinterHelper.SendStringToPrinter(item.PrinterPath, item.RawDocument);
+                                            if (!RawPrinterHelper.SendStringToPrinter(item.PrinterPath, item.RawDocument))
+                                                throw new InvalidOperationException("The spooler refused printer " + item.PrinterPath);
                                         }
                                         else if (item.LabelType == PrintItem.LabelTypeEnum.PNG6x4)
                                         {
-                                            if (pngPrinter == null)
+                                            if (pngPrinter == null || pngPrinter.LabelPrinter != item.PrinterPath)
                                                 pngPrinter = new PELDERIX.ServerConnection.Helpers.PngPrinterHelper(item.PrinterPath);
 
                                             pngPrinter.Print(item.BinaryDocument);
@@ -56,6 +58,8 @@ namespace PELDERIX.ServerConnection
 
                                     long elapsed = Remote.Post_PrintCompleted(job.Id).Result;
                                     EventLogging.Write($"Printed {job.ConsignmentNo} - Parts:{items.Count} {elapsed}ms");
+                                    if (elapsed >= 0)
+                                        jobsCompleted++;
                                 }
                                 catch (Exception ex)
                                 {
@@ -66,6 +70,11 @@ namespace PELDERIX.ServerConnection
 
                             totalLabelsPrinted++;
                         }
+
+                        // Jobs that failed stay pending; they are tried again on the next trigger,
+                        // not fetched again here without end.
+                        if (jobsCompleted == 0)
+                            return;
                     }
                     catch (Exception ex)
                     {
@@ -105,10 +114,10 @@ namespace PELDERIX.ServerConnection
 
             if (printers != null)
             {
-                var result = Remote.Send_Printers(Settings.LocalSetting.UId, printers, host, username).Result;
+                return Remote.Send_Printers(Settings.LocalSetting.UId, printers, host, username).Result;
             }
 
-            return true;
+            return false;
         }
 
     }

@@ -39,11 +39,11 @@ namespace PELDERIX.ServerConnection
             }
             _backendHosts =  _backendHosts ??   new BackendServicePaths() { LoggingServer = "http://logging.example", PrintServer = "http://ps3.example", ShipServer = "https://ship.example" } ;
 
-            EventLogging.Write("Logging: " + HostUrls.LoggingServer);
-            EventLogging.Write("Home: " + HostUrls.ShipServer);
-            EventLogging.Write("Print Server: " + HostUrls.PrintServer);
+            EventLogging.Write("Logging: " + _backendHosts.LoggingServer);
+            EventLogging.Write("Home: " + _backendHosts.ShipServer);
+            EventLogging.Write("Print Server: " + _backendHosts.PrintServer);
 
-            return HostUrls;
+            return _backendHosts;
 
         }
 
@@ -81,6 +81,8 @@ namespace PELDERIX.ServerConnection
         {
             try
             {
+                // Resolved first: if negotiation fails, no client without an address is kept.
+                var printServer = new Uri(Remote.HostUrls.PrintServer);
                 var cookieContainer = new System.Net.CookieContainer();
                 _httpClient = new HttpClient(new HttpClientHandler
                 {
@@ -90,7 +92,7 @@ namespace PELDERIX.ServerConnection
                     UseProxy = true,
                 });
 
-                _httpClient.BaseAddress = new Uri(Remote.HostUrls.PrintServer);
+                _httpClient.BaseAddress = printServer;
 
                 _httpClient.DefaultRequestHeaders.Add("X-SS-Version", Settings.Version);
                 _httpClient.DefaultRequestHeaders.Add("X-SS-Id", Settings.LocalSetting.UId.ToString());

@@ -39,6 +39,7 @@ namespace PELDERIX.ServerConnection
             LocalSetting.HasProxy = useProxy;
             LocalSetting.ProxyServer = proxy;
             LocalSetting.ProxyPort = port;
+            LocalSetting.ProxyUseAuthentication = useAuthentication;
             LocalSetting.ProxyUsername = username;
             LocalSetting.ProxyDomain = domain;
             LocalSetting.ProxyPassword = password;

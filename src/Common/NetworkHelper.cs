@@ -6,8 +6,8 @@ namespace PELDERIX.PrintAgent3.Common
     {
         /// <summary>
         /// The proxy saved in the local settings, or null, which leaves the system's default proxy
-        /// in use. A server without a scheme gets "http://", a missing port 80, and without a user
-        /// name the process's own credentials are given.
+        /// in use. A server without a scheme gets "http://", a missing port 80, and without
+        /// authentication or a user name the process's own credentials are given.
         /// </summary>
         public static IWebProxy Proxy
         {
@@ -21,7 +21,7 @@ namespace PELDERIX.PrintAgent3.Common
 
                 string server = settings.ProxyServer.StartsWith("http") ? settings.ProxyServer : "http://" + settings.ProxyServer;
                 string port = string.IsNullOrEmpty(settings.ProxyPort) ? "80" : settings.ProxyPort;
-                ICredentials credentials = string.IsNullOrEmpty(settings.ProxyUsername)
+                ICredentials credentials = !settings.ProxyUseAuthentication || string.IsNullOrEmpty(settings.ProxyUsername)
                     ? CredentialCache.DefaultNetworkCredentials
                     : new NetworkCredential(settings.ProxyUsername, settings.ProxyPassword, settings.ProxyDomain);
 

@@ -36,6 +36,7 @@ namespace PELDERIX.ServerConnection.Helpers
             try
             {
                 InvertImage = false;
+                page = 1;
                 Labels = images;
                 Init();
                 printDocument1.Print();
@@ -159,10 +160,12 @@ namespace PELDERIX.ServerConnection.Helpers
                 {
                     page = page + 1;
                     startY = startY + 450;
+                    bFile.Dispose();
                     bFile = Image.FromStream(new MemoryStream(Labels[(page - 1)]));
                     ev.Graphics.DrawImage(bFile, startX, startY);
                 }
             }
+            bFile.Dispose();
 
 
             if (page < Labels.Count)

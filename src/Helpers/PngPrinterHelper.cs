@@ -58,6 +58,7 @@ namespace PELDERIX.ServerConnection.Helpers
             try
             {
                 InvertImage = false;
+                page = 1;
                 Labels = images;
                 Init();
 
@@ -227,6 +228,7 @@ namespace PELDERIX.ServerConnection.Helpers
                 {
                     page += 1;
                     offsetY = offsetY + 450;
+                    img.Dispose();
                     img = Image.FromStream(new MemoryStream(Labels[page - 1]));
                     if (IsPDFPrinter)
                     {
@@ -235,6 +237,7 @@ namespace PELDERIX.ServerConnection.Helpers
                     ev.Graphics.DrawImage(img, offsetX, offsetY, (int)(newImgWidth * 1 * 1.0d / x * 100d), (int)(newImgHeight * 1 * 1.0d / x * 100d));
                 }
             }
+            img.Dispose();
 
             // HasMorePages makes PrintDocument call this handler again for the next label; when it
             // is false, the shared state is reset for the next job.

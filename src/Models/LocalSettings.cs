@@ -13,6 +13,7 @@ namespace PELDERIX.PrintAgent3.Models
         public bool HasProxy { get; set; }
         public string ProxyServer { get; set; }
         public string ProxyPort { get; set; }
+        public bool ProxyUseAuthentication { get; set; }
         public string ProxyUsername { get; set; }
         public string ProxyPassword { get; set; }
         public string ProxyDomain { get; set; }

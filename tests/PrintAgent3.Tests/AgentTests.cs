@@ -80,6 +80,9 @@ namespace PELDERIX.ServerConnection.Tests
         {
             var since = DateTime.Now;
             string zpl = "^XA^FO50,50^FDC200^FS^XZ";
+            // A PNG label for the label printer comes first: the PNG labels after it still go to
+            // their own printer.
+            int labelJob = server.AddJob("C199", PrintingTests.LabelPrinter, "png", PrintingTests.Png(1200, 800));
             int rawJob = server.AddJob("C200", PrintingTests.LabelPrinter, "raw", Encoding.UTF8.GetBytes(zpl));
             int pngJob = server.AddJob("C201", PrintingTests.PdfPrinter, "png", PrintingTests.Png(1200, 800));
             server.AddJob(null, PrintingTests.PdfPrinter, "png", PrintingTests.Png(1200, 800), pngJob);
@@ -88,11 +91,22 @@ namespace PELDERIX.ServerConnection.Tests
 
             WaitForEvent("Printed C201 - Parts:2 ", since);
             WaitForEvent("Printed C200 - Parts:1 ", since);
-            Assert.Equal(zpl, File.ReadAllText(PrintingTests.LabelOut));
+            PrintServerStandIn.Until(() => File.Exists(PrintingTests.LabelOut) && File.ReadAllText(PrintingTests.LabelOut) == zpl, 20, "the raw job is the label printer's last");
             Assert.StartsWith("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
             var printed = server.Log["Printed"].Select(j => (int)j["Id"]);
+            Assert.Contains(labelJob, printed);
             Assert.Contains(rawJob, printed);
             Assert.Contains(pngJob, printed);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task AJobThatFailsToPrintStaysPendingAndPrintQueuedReturns()
+        {
+            int job = server.AddJob("C250", "No_Such_Printer", "raw", Encoding.UTF8.GetBytes("^XA^XZ"));
+
+            var run = System.Threading.Tasks.Task.Run(() => new PrintManager().PrintQueued());
+            Assert.Same(run, await System.Threading.Tasks.Task.WhenAny(run, System.Threading.Tasks.Task.Delay(60000)));
+            Assert.Contains(job, server.Log["Pending"].Select(j => (int)j["Id"]));
         }
 
         [Fact]
@@ -122,7 +136,7 @@ namespace PELDERIX.ServerConnection.Tests
             PrintServerStandIn.Until(() => server.Log["PrinterLists"].Count() > lists, 20, "the printers are sent again");
             Assert.Equal(Settings.LocalSetting.UId, (Guid)server.Log["ConfigRequests"][configs]["Token"]);
 
-            // A connection left over from an earlier drop may answer the push once more.
+            // Lets the first push's handling finish before counting again.
             Thread.Sleep(2000);
             var since = DateTime.Now;
             configs = server.Log["ConfigRequests"].Count();
@@ -158,7 +172,7 @@ namespace PELDERIX.ServerConnection.Tests
         public void CheckInMeasuresTheLagAndReconnectsWhenItIsTooHigh()
         {
             var since = DateTime.Now;
-            PrintHubConnection.Reconnect();
+            Assert.True(PrintHubConnection.Reconnect());
             WaitForEvent("Check-in : ", since);
 
             int activations = server.Log["Activations"].Count();
@@ -193,6 +207,13 @@ namespace PELDERIX.ServerConnection.Tests
             PrintServerStandIn.Until(() => server.Log["PrinterLists"].Any(), 20, "the config is downloaded again");
             Assert.NotEqual(uid, Settings.PrintAgent.UId);
             Assert.Equal(uid, Settings.LocalSetting.UId);
+
+            // The connection that dropped was stopped, so only the new one handles a push.
+            var since = DateTime.Now;
+            server.Post("control/push?method=broadcast&message=once");
+            WaitForEvent("Broadcast - >once", since);
+            Thread.Sleep(3000);
+            Assert.Single(EventLogging.Events, e => e.EventDT >= since && e.Message == "Broadcast - >once");
         }
     }
 }

@@ -121,6 +121,23 @@ namespace PELDERIX.ServerConnection.Tests
         }
 
         [Fact]
+        public void StartedWhileTheServerIsDownItServesOnceTheServerAnswers()
+        {
+            string dataHome = ServiceProcess.DataHome(server);
+            server.Stop();
+            using (var service = new ServiceProcess(dataHome))
+            {
+                service.WaitForOutput("press Control+C to exit.");
+                using (var client = new PipeClient<INamedPipeServiceInbound>(PipeClient<INamedPipeServiceInbound>.Inbound))
+                {
+                    Assert.Null(client.Channel.PrintQueue());
+                    server.Start();
+                    Assert.NotNull(client.Channel.PrintQueue());
+                }
+            }
+        }
+
+        [Fact]
         public void PipeRestartExitsWithOneAndShutdownWithZero()
         {
             string dataHome = ServiceProcess.DataHome(server);

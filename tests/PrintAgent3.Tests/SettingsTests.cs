@@ -37,6 +37,7 @@ namespace PELDERIX.ServerConnection.Tests
 
             var settings = Settings.LocalSetting;
             Assert.True(settings.HasProxy);
+            Assert.True(settings.ProxyUseAuthentication);
             Assert.Equal(new[] { "proxy.local", "3128", "agent", "secret", "office" },
                 new[] { settings.ProxyServer, settings.ProxyPort, settings.ProxyUsername, settings.ProxyPassword, settings.ProxyDomain });
             Assert.Equal(Environment.MachineName, settings.AgentName);
@@ -54,7 +55,7 @@ namespace PELDERIX.ServerConnection.Tests
             var credential = (NetworkCredential)proxy.Credentials;
             Assert.Equal("office\\agent", credential.Domain + "\\" + credential.UserName);
 
-            Settings.SaveProxy(true, "http://127.0.0.1", "8080", false, "", "", "");
+            Settings.SaveProxy(true, "http://127.0.0.1", "8080", false, "agent", "secret", "office");
             proxy = (WebProxy)NetworkHelper.Proxy;
             Assert.Equal(new Uri("http://127.0.0.1:8080"), proxy.Address);
             Assert.Same(CredentialCache.DefaultNetworkCredentials, proxy.Credentials);

@@ -111,8 +111,8 @@ namespace PELDERIX.ServerConnection
                 // leaving the handlers below unregistered on this connection.
                 hubConnection.Start().Wait();
 
-                //'activate' needs to be called 
-                printHubProxy.Invoke("activate3", Settings.LocalSetting.UId, Settings.PrintAgent.AgentName, Settings.PrintAgent.SiteName).ContinueWith(task =>
+                //'activate' needs to be called, also before any config was downloaded
+                printHubProxy.Invoke("activate3", Settings.LocalSetting.UId, Settings.PrintAgent?.AgentName, Settings.PrintAgent?.SiteName).ContinueWith(task =>
                 {
                     if (task.Status == TaskStatus.RanToCompletion)
                     {

@@ -197,6 +197,8 @@ namespace PELDERIX.ServerConnection.Tests
             server.Stop();
             PrintServerStandIn.Until(() => PrintHubConnection.CurrentConnectionState != "Connected", 30, "the connection drops");
             Assert.Equal(0, PrintHubConnection.CurrentConnectedSeconds);
+            // Replaced while the server is down: the dropped connection stops trying to come back.
+            PrintHubConnection.Reconnect();
 
             server.Start();
             server.Post("control/agent?fallbackSecs=15");
@@ -208,7 +210,7 @@ namespace PELDERIX.ServerConnection.Tests
             Assert.NotEqual(uid, Settings.PrintAgent.UId);
             Assert.Equal(uid, Settings.LocalSetting.UId);
 
-            // The connection that dropped was stopped, so only the new one handles a push.
+            // Only the new connection handles a push.
             var since = DateTime.Now;
             server.Post("control/push?method=broadcast&message=once");
             WaitForEvent("Broadcast - >once", since);

@@ -121,7 +121,7 @@ namespace PELDERIX.ServerConnection.Tests
         }
 
         [Fact]
-        public void StartedWhileTheServerIsDownItServesOnceTheServerAnswers()
+        public void StartedWhileTheServerIsDownItServesAndConnectsOnceTheServerAnswers()
         {
             string dataHome = ServiceProcess.DataHome(server);
             server.Stop();
@@ -133,6 +133,8 @@ namespace PELDERIX.ServerConnection.Tests
                     Assert.Null(client.Channel.PrintQueue());
                     server.Start();
                     Assert.NotNull(client.Channel.PrintQueue());
+                    client.Channel.Reconnect();
+                    WaitForActivation(1);
                 }
             }
         }

@@ -194,6 +194,10 @@ namespace PELDERIX.ServerConnection.Tests
         public void ADroppedConnectionIsMadeAgainAndTheStoredUIdKept()
         {
             Guid uid = Settings.LocalSetting.UId;
+            // No check-in is under way when the server goes: the connection tries to come back.
+            var since = DateTime.Now;
+            PrintHubConnection.Reconnect();
+            WaitForEvent("Check-in : ", since);
             server.Stop();
             PrintServerStandIn.Until(() => PrintHubConnection.CurrentConnectionState != "Connected", 30, "the connection drops");
             Assert.Equal(0, PrintHubConnection.CurrentConnectedSeconds);
@@ -211,7 +215,7 @@ namespace PELDERIX.ServerConnection.Tests
             Assert.Equal(uid, Settings.LocalSetting.UId);
 
             // Only the new connection handles a push.
-            var since = DateTime.Now;
+            since = DateTime.Now;
             server.Post("control/push?method=broadcast&message=once");
             WaitForEvent("Broadcast - >once", since);
             Thread.Sleep(3000);

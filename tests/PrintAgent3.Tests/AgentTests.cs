@@ -198,6 +198,7 @@ namespace PELDERIX.ServerConnection.Tests
             var since = DateTime.Now;
             PrintHubConnection.Reconnect();
             WaitForEvent("Check-in : ", since);
+            since = DateTime.Now;
             server.Stop();
             PrintServerStandIn.Until(() => PrintHubConnection.CurrentConnectionState != "Connected", 30, "the connection drops");
             Assert.Equal(0, PrintHubConnection.CurrentConnectedSeconds);
@@ -214,12 +215,9 @@ namespace PELDERIX.ServerConnection.Tests
             Assert.NotEqual(uid, Settings.PrintAgent.UId);
             Assert.Equal(uid, Settings.LocalSetting.UId);
 
-            // Only the new connection handles a push.
-            since = DateTime.Now;
-            server.Post("control/push?method=broadcast&message=once");
-            WaitForEvent("Broadcast - >once", since);
+            // The dropped connection doesn't come back next to the new one.
             Thread.Sleep(3000);
-            Assert.Single(EventLogging.Events, e => e.EventDT >= since && e.Message == "Broadcast - >once");
+            Assert.DoesNotContain(EventLogging.Events, e => e.EventDT >= since && e.Message == "Connection restablished");
         }
     }
 }

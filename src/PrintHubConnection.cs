@@ -77,7 +77,7 @@ namespace PELDERIX.ServerConnection
                         using (var se = e.GetError())
                         {
                             Trace.Write(se.StatusCode.ToString());
-                            Trace.Write(se.ResponseBody.ToString());
+                            Trace.Write(se.ResponseBody);
                             Trace.Write(se.Exception.Message);
                             EventLogging.Write(se.Exception.Message);
 

@@ -111,7 +111,7 @@ namespace PELDERIX.ServerConnection
 
         internal static async Task<bool> Send_Printers(Guid uId, List<string> printers, string host = "", string username = "")
         {
-            HttpResponseMessage response = await ApiHttpClient.PostAsJsonAsync<List<string>>($"api/printers?id={uId}&host={host}&username={username}", printers);
+            HttpResponseMessage response = await ApiHttpClient.PostAsJsonAsync<List<string>>($"api/printers?id={uId}&host={System.Net.WebUtility.UrlEncode(host)}&username={System.Net.WebUtility.UrlEncode(username)}", printers);
             if (!response.IsSuccessStatusCode)
             {
                 var statusCode = response.StatusCode.ToString();
@@ -218,7 +218,7 @@ namespace PELDERIX.ServerConnection
 
         public static async Task<PrintAgentV3> Get_Config()
         {
-            HttpResponseMessage response = await ApiHttpClient.GetAsync($"api/agent3?token={Settings.LocalSetting.UId}&agentname={Settings.LocalSetting.AgentName}");
+            HttpResponseMessage response = await ApiHttpClient.GetAsync($"api/agent3?token={Settings.LocalSetting.UId}&agentname={System.Net.WebUtility.UrlEncode(Settings.LocalSetting.AgentName)}");
             if (!response.IsSuccessStatusCode)
             {
                 var statusCode = response.StatusCode.ToString();

@@ -25,6 +25,8 @@ namespace PELDERIX.ServerConnection.Helpers
             MemoryStream ms = new MemoryStream();
             img.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
             System.IO.File.WriteAllBytes(@"C:\Temp\TempFiles\" + DateTime.Now.Ticks.ToString() + ".png", ms.ToArray());
+            g.Dispose();
+            img.Dispose();
         }
 
         public static int Plot(double multiple)
@@ -35,7 +37,8 @@ namespace PELDERIX.ServerConnection.Helpers
         internal static Graphics CreateCanvas(Brush brush, Bitmap img)
         {
             Graphics g = Graphics.FromImage(img);
-            g.DrawRectangle(new Pen( new SolidBrush(Color.White), 2293), new Rectangle(0, 0, image_width, image_height));
+            using (Pen pen = new Pen(Color.White, 2293))
+                g.DrawRectangle(pen, new Rectangle(0, 0, image_width, image_height));
 
             DrawGrid(brush, g);
             return g;
@@ -44,6 +47,7 @@ namespace PELDERIX.ServerConnection.Helpers
         public static void DrawGrid(Brush brush, Graphics g)
         {
             Font font = new Font(base_font, 12, FontStyle.Bold);
+            Pen pen = new Pen(brush, 1);
 
             int marginNo = 0;
 
@@ -61,11 +65,13 @@ namespace PELDERIX.ServerConnection.Helpers
                         g.DrawString(HmarginNo.ToString(), font, brush, x, y);
                     }
                     else
-                        g.DrawEllipse(new Pen(brush,1), x, y, Convert.ToInt32(block_size * .03), Convert.ToInt32(block_size * .03));
+                        g.DrawEllipse(pen, x, y, Convert.ToInt32(block_size * .03), Convert.ToInt32(block_size * .03));
                     HmarginNo++;
                 }
                 marginNo++;
             }
+            pen.Dispose();
+            font.Dispose();
         }
     }
 }

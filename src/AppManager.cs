@@ -169,11 +169,11 @@ namespace PELDERIX.ServerConnection
             {
                 // The handlers are attached before the first Reconnect, so state changes and
                 // requests raised during the first connect are not missed.
-                PrintHubConnection.StatusChanging += new StatusChangingHandler(_printConnection_StatusChanging);
-                PrintHubConnection.PrintRequestReceived += new PrintRequestHandler(_printConnection_PrintRequestReceived);
+                PrintHubConnection.StatusChanging += new StatusChangingHandler(PrintHubConnection_StatusChanging);
+                PrintHubConnection.PrintRequestReceived += new PrintRequestHandler(PrintHubConnection_PrintRequestReceived);
                 PrintHubConnection.PrinterListRequestReceived += new PrinterListRequestHandler(PrintHubConnection_PrinterListRequestReceived);
                 PrintHubConnection.RestartRequestReceived += new RestartRequestHandler(PrintHubConnection_RestartRequestReceived);
-                PrintHubConnection.ShutdownRequestRecived += new ShutdownRequestHandler(PrintHubConnection_ShutdownRequestRecived);
+                PrintHubConnection.ShutdownRequestReceived += new ShutdownRequestHandler(PrintHubConnection_ShutdownRequestReceived);
 
                 // Reconnect blocks for at least the 2-second warm-up in Connect plus the SignalR
                 // start.
@@ -200,7 +200,7 @@ namespace PELDERIX.ServerConnection
             }
         }
 
-        void PrintHubConnection_ShutdownRequestRecived()
+        void PrintHubConnection_ShutdownRequestReceived()
         {
             Logger.Information("Remote Shutdown request received");
             // Exits the whole process with code 0. No cleanup or Stop runs first.
@@ -369,7 +369,7 @@ namespace PELDERIX.ServerConnection
         /// <summary>
         /// Event handler for state changing event
         /// </summary>
-        private void _printConnection_StatusChanging(ConnectionStateEnum oldState, ConnectionStateEnum newState)
+        private void PrintHubConnection_StatusChanging(ConnectionStateEnum oldState, ConnectionStateEnum newState)
         {
             // Tells the connected desktop tool the new state. A failure is logged, not raised.
             try
@@ -390,7 +390,7 @@ namespace PELDERIX.ServerConnection
         /// <summary>
         /// Event handler for new print message received event
         /// </summary>
-        private void _printConnection_PrintRequestReceived()
+        private void PrintHubConnection_PrintRequestReceived()
         {
             try
             {

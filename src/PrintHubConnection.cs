@@ -136,7 +136,7 @@ namespace PELDERIX.ServerConnection
                 {
                     Console.WriteLine(task);
                     EventLogging.Write("Shutdown Requested - >" + task);
-                    PrintHubConnection.OnShutdownRequestRecived();
+                    PrintHubConnection.OnShutdownRequestReceived();
                 });
 
                 printHubProxy.On<string>("Restart", task =>
@@ -316,11 +316,11 @@ namespace PELDERIX.ServerConnection
         }
 
         #region -- Shutdown --
-        public static event ShutdownRequestHandler ShutdownRequestRecived;
-        public static void OnShutdownRequestRecived()
+        public static event ShutdownRequestHandler ShutdownRequestReceived;
+        public static void OnShutdownRequestReceived()
         {
-            if (ShutdownRequestRecived != null)
-                ShutdownRequestRecived();
+            if (ShutdownRequestReceived != null)
+                ShutdownRequestReceived();
         }
         #endregion
 

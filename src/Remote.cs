@@ -288,14 +288,14 @@ namespace PELDERIX.ServerConnection
 
             //Check the saved proxy settings
             var settings = Settings.LocalSetting;
-            ConnectionTest customCrednetialResult = CheckConnectionWithSpecifiedProxyCredentials(settings.ProxyServer, settings.ProxyPort, settings.ProxyUsername, settings.ProxyPassword, settings.ProxyDomain).Result;
-            if (customCrednetialResult.IsSuccess)
+            ConnectionTest customCredentialResult = CheckConnectionWithSpecifiedProxyCredentials(settings.ProxyServer, settings.ProxyPort, settings.ProxyUsername, settings.ProxyPassword, settings.ProxyDomain).Result;
+            if (customCredentialResult.IsSuccess)
             {
-                return customCrednetialResult;
+                return customCredentialResult;
             }
             else
             {
-                result.Details += "\n" + customCrednetialResult.Details;
+                result.Details += "\n" + customCredentialResult.Details;
             }
 
             //Display failure, 

@@ -102,10 +102,8 @@ namespace PELDERIX.ServerConnection
 
                 EventLogging.Write("Setting up net.pipe/inbound");
 
-                // This instance is never used. The hosts below are built from the type, and WCF
-                // creates its own single instance from that.
-                var foo = new NamedPipeServiceInbound();
-
+                // The hosts below are built from the type, and WCF creates its own single
+                // instance from that.
                 serviceHostInbound = new ServiceHost(
                           typeof(NamedPipeServiceInbound),
                           new Uri("net.pipe://localhost/pa3inbound"));
@@ -137,8 +135,6 @@ namespace PELDERIX.ServerConnection
                 // Execute the service.  
 
                 EventLogging.Write("Setting up net.pipe/outbound");
-
-                var foo = new NamedPipeService();
 
                 serviceHostOutbound = new ServiceHost(
                           typeof(NamedPipeService),
@@ -211,8 +207,8 @@ namespace PELDERIX.ServerConnection
         {
             Logger.Information("Remote Restart request received");
             // Blocks the hub callback thread until the config and printer list round trip
-            // finishes. The result is always true.
-            var success = ReInitConfig().Result;
+            // finishes.
+            ReInitConfig().Wait();
         }
 
         /// <summary>
@@ -284,7 +280,7 @@ namespace PELDERIX.ServerConnection
             //push list of printers
             if (printers != null)
             {
-                var success = Remote.Send_Printers(Settings.LocalSetting.UId, printers, host, username).Result;
+                Remote.Send_Printers(Settings.LocalSetting.UId, printers, host, username).Wait();
             }
         }
 

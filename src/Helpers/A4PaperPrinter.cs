@@ -104,8 +104,6 @@ namespace PELDERIX.ServerConnection.Helpers
                 bFile.RotateFlip(System.Drawing.RotateFlipType.Rotate180FlipNone);
             }
             int DPI = printDocument1.DefaultPageSettings.PrinterResolution.X;
-            int pageHeight = printDocument1.DefaultPageSettings.PaperSize.Height;
-            int pageWidth = printDocument1.DefaultPageSettings.PaperSize.Width;
 
             if (DPI >= 300)
             {
@@ -127,14 +125,14 @@ namespace PELDERIX.ServerConnection.Helpers
             int width = 0;
             int height = 0;
 
-            int labelWidth = (int)(_labelWidthInches * (decimal)DPI);
-            int labelHeight = (int)(_labelHeightInches * (decimal)DPI);
+            int labelWidth = (int)(_labelWidthInches * DPI);
+            int labelHeight = (int)(_labelHeightInches * DPI);
 
             if (bFile.Width > labelWidth)
             {
                 Decimal Ratio = (decimal)((labelWidth * 1.0) / bFile.Width);
                 width = labelWidth;
-                height = (int)((decimal)bFile.Height * Ratio);
+                height = (int)(bFile.Height * Ratio);
             }
             else
             {
@@ -146,7 +144,7 @@ namespace PELDERIX.ServerConnection.Helpers
             {
                 decimal ratio = (decimal)((labelHeight * 1.0) / height);
                 height = labelHeight;
-                width = (int)((decimal)width * ratio);
+                width = (int)(width * ratio);
             }
 
             startY = 30;

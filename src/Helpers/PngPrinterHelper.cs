@@ -151,8 +151,6 @@ namespace PELDERIX.ServerConnection.Helpers
             // Dots per inch used to turn label inches into pixels; printers at 300 dpi or more are
             // treated as 203 dpi.
             int x = printDocument1.DefaultPageSettings.PrinterResolution.X;
-            int height = printDocument1.DefaultPageSettings.PaperSize.Height;
-            int width = printDocument1.DefaultPageSettings.PaperSize.Width;
 
             if (x >= 300)
             {
@@ -179,7 +177,7 @@ namespace PELDERIX.ServerConnection.Helpers
             if (img.Width > calc_width)
             {
                 decimal percentage = (decimal)(calc_width * 1.0d / img.Width);
-                newImgWidth = (int)(calc_width);
+                newImgWidth = calc_width;
                 newImgHeight = (int)(img.Height * percentage);
             }
             else
@@ -192,7 +190,7 @@ namespace PELDERIX.ServerConnection.Helpers
             if (newImgHeight > calc_height)
             {
                 decimal percentage = (decimal)(calc_height * 1.0d / newImgHeight);
-                newImgHeight = (int)(calc_height);
+                newImgHeight = calc_height;
                 newImgWidth = (int)(newImgWidth * percentage);
             }
 

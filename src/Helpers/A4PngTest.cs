@@ -17,7 +17,7 @@ namespace PELDERIX.ServerConnection.Helpers
         {
             Brush brush = Brushes.Black;
 
-            Bitmap img = new Bitmap(1644, 2293);
+            Bitmap img = new Bitmap(image_height, image_width);
             Graphics g = CreateCanvas(brush,img);
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
 
@@ -37,7 +37,7 @@ namespace PELDERIX.ServerConnection.Helpers
         internal static Graphics CreateCanvas(Brush brush, Bitmap img)
         {
             Graphics g = Graphics.FromImage(img);
-            using (Pen pen = new Pen(Color.White, 2293))
+            using (Pen pen = new Pen(Color.White, image_width))
                 g.DrawRectangle(pen, new Rectangle(0, 0, image_width, image_height));
 
             DrawGrid(brush, g);
